@@ -127,7 +127,7 @@ window.chrome.webview.addEventListener("message",event=>{
         try
         {
             capture = new WasapiRecorderBuilder().WithLoopbackCapture().WithBufferLength(50).Build();
-            capture.DataAvailable += (_, buffer, _, _) => Audio(buffer);
+            capture.DataAvailable += (buffer, _, _, _) => Audio(buffer);
             capture.RecordingStopped += (_, _) => { };
             capture.StartRecording();
         }

@@ -123,7 +123,7 @@ public partial class ModernWindow : Window
         {
             if (workshop.SelectedItem is not WorkshopItem item)
                 throw new InvalidOperationException("Wybierz paczkę z workshopu.");
-            if (!await Confirm("Zainstalować „" + item.Title + "”?", "Paczka zawiera kod autora. Instaluj tapety ze znanego źródła."))
+            if (!await ConfirmAsync("Zainstalować „" + item.Title + "”?", "Paczka zawiera kod autora. Instaluj tapety ze znanego źródła."))
                 return;
             // The item Url is resolved against the catalog address, so relative paths work. The
             // result is checked again, so an absolute Url must also be HTTPS or loopback HTTP.

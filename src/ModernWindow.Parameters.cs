@@ -14,6 +14,7 @@ using Avalonia.Media;
 namespace AetherWall;
 public partial class ModernWindow
 {
+    private T? FindControl<T>(string name) where T : Control => ControlExtensions.FindControl<T>(this, name);
     private void UpdateMonitorCards()
     {
         if (monitors is null) return;
@@ -26,9 +27,9 @@ public partial class ModernWindow
             var row = new Grid { ColumnDefinitions = new("*,Auto"), Margin = new(0, 4) };
             sessions.TryGetValue(screen.DeviceName, out var session);
             var left = new StackPanel { Spacing = 4 };
-            _ = left.Children.Add(new TextBlock { Text = $"{screen.DeviceName} · {screen.Bounds.Width} × {screen.Bounds.Height}", FontWeight = FontWeight.SemiBold });
-            _ = left.Children.Add(new TextBlock { Text = session?.Wallpaper.Title ?? "Bez tapety", Foreground = Brushes.LightSlateGray });
-            _ = row.Children.Add(left);
+            left.Children.Add(new TextBlock { Text = $"{screen.DeviceName} · {screen.Bounds.Width} × {screen.Bounds.Height}", FontWeight = FontWeight.SemiBold });
+            left.Children.Add(new TextBlock { Text = session?.Wallpaper.Title ?? "Bez tapety", Foreground = Brushes.LightSlateGray });
+            row.Children.Add(left);
             var choose = new Button { Content = "Wybierz ekran" };
             choose.Click += (_, _) =>
             {
@@ -38,8 +39,8 @@ public partial class ModernWindow
                 ShowLibrary(null, new RoutedEventArgs());
             };
             Grid.SetColumn(choose, 1);
-            _ = row.Children.Add(choose);
-            _ = holder.Children.Add(row);
+            row.Children.Add(choose);
+            holder.Children.Add(row);
         }
     }
     private void LoadWallpaperOptions(Wallpaper w, WallpaperOptions? defaults = null)
@@ -65,12 +66,12 @@ public partial class ModernWindow
             var label = new TextBlock { Text = p.Label, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 20, 0) };
             var editor = new StackPanel { Spacing = 8 };
             Grid.SetColumn(editor, 1);
-            _ = row.Children.Add(label);
-            _ = row.Children.Add(editor);
+            row.Children.Add(label);
+            row.Children.Add(editor);
             if (p.Type == "bool")
             {
                 var input = new ToggleSwitch { OnContent = "Włączone", OffContent = "Wyłączone", IsChecked = value.ValueKind == JsonValueKind.True };
-                _ = editor.Children.Add(input);
+                editor.Children.Add(input);
                 propertyReaders[p.Key] = () => JsonSerializer.SerializeToElement(input.IsChecked == true);
             }
             else if (p.Type == "slider")
@@ -80,8 +81,8 @@ public partial class ModernWindow
                 var slider = new Slider { Minimum = p.Min, Maximum = p.Max, Value = current, TickFrequency = p.Step, IsSnapToTickEnabled = true };
                 var number = new TextBlock { Text = current.ToString("0.##") };
                 slider.PropertyChanged += (_, e) => { if (e.Property == Slider.ValueProperty) number.Text = slider.Value.ToString("0.##"); };
-                _ = editor.Children.Add(slider);
-                _ = editor.Children.Add(number);
+                editor.Children.Add(slider);
+                editor.Children.Add(number);
                 propertyReaders[p.Key] = () => JsonSerializer.SerializeToElement(slider.Value);
             }
             else if (p.Type == "choice")
@@ -89,13 +90,13 @@ public partial class ModernWindow
                 var input = new ComboBox { ItemsSource = p.Options, SelectedItem = value.ValueKind == JsonValueKind.String ? value.GetString() : null, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
                 // A saved choice no longer in Options falls back to the first option.
                 if (input.SelectedIndex < 0 && p.Options.Length > 0) input.SelectedIndex = 0;
-                _ = editor.Children.Add(input);
+                editor.Children.Add(input);
                 propertyReaders[p.Key] = () => JsonSerializer.SerializeToElement(input.SelectedItem?.ToString() ?? "");
             }
             else
             {
                 var input = new TextBox { Text = value.ValueKind == JsonValueKind.String ? value.GetString() : "", PlaceholderText = p.Type == "color" ? "#RRGGBB" : "" };
-                _ = editor.Children.Add(input);
+                editor.Children.Add(input);
                 if (p.Type == "color")
                 {
                     var picker = new Button { Content = "Wybierz kolor", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
@@ -109,7 +110,7 @@ public partial class ModernWindow
                         // G=191, B=160 gives "#70BFA0".
                         if (d.ShowDialog() == System.Windows.Forms.DialogResult.OK) input.Text = $"#{d.Color.R:X2}{d.Color.G:X2}{d.Color.B:X2}";
                     };
-                    _ = editor.Children.Add(picker);
+                    editor.Children.Add(picker);
                 }
                 propertyReaders[p.Key] = () =>
                 {
@@ -119,9 +120,9 @@ public partial class ModernWindow
                     return JsonSerializer.SerializeToElement(text);
                 };
             }
-            _ = holder.Children.Add(row);
+            holder.Children.Add(row);
         }
-        if (w.Properties.Length == 0) _ = holder.Children.Add(new TextBlock { Text = "Autor tej tapety nie udostępnił dodatkowych parametrów.", TextWrapping = TextWrapping.Wrap });
+        if (w.Properties.Length == 0) holder.Children.Add(new TextBlock { Text = "Autor tej tapety nie udostępnił dodatkowych parametrów.", TextWrapping = TextWrapping.Wrap });
         UpdateCompatibility(w);
     }
     private void UpdateCompatibility(Wallpaper w)

@@ -39,7 +39,7 @@ public partial class ModernWindow
             };
             // Paths resolve against each item's DataContext; a path the item lacks leaves the
             // control at its default.
-            preview.Bind(Image.SourceProperty, new Binding("Preview"));
+            preview.Bind(Image.SourceProperty, new Binding("PreviewBitmap"));
             previewArea.Children.Add(preview);
 
             var badge = new Border
@@ -61,7 +61,7 @@ public partial class ModernWindow
                 FontWeight = FontWeight.Bold,
                 LetterSpacing = 1
             };
-            mode.Bind(TextBlock.TextProperty, new Binding("Mode"));
+            mode.Bind(TextBlock.TextProperty, new Binding("TypeLabel"));
             badge.Child = mode;
 
             var details = new StackPanel
@@ -83,7 +83,7 @@ public partial class ModernWindow
             {
                 FontSize = 12
             };
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Description"));
             // No Foreground is set here; the colour comes from a style matching the "muted" class.
             subtitle.Classes.Add("muted");
             details.Children.Add(subtitle);
@@ -102,7 +102,7 @@ public partial class ModernWindow
             {
                 FontSize = 11
             };
-            action.Bind(TextBlock.TextProperty, new Binding("Action"));
+            action.Bind(TextBlock.TextProperty, new Binding("DetailsLabel"));
             action.Classes.Add("muted");
             details.Children.Add(action);
 
@@ -126,7 +126,7 @@ public partial class ModernWindow
             panel.Children.Add(title);
 
             var subtitle = new TextBlock();
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Author"));
             subtitle.Classes.Add("muted");
             panel.Children.Add(subtitle);
 

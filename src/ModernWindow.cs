@@ -86,7 +86,6 @@ public partial class ModernWindow : Window
  static readonly FilePickerFileType ZipType=new("Paczka tapety"){Patterns=new[]{"*.zip"}};
  static readonly FilePickerFileType VideoType=new("Film MP4"){Patterns=new[]{"*.mp4"}};
  static readonly string[] Fits={"responsive","contain","cover"};
- static readonly Version RunningVersion=typeof(ModernWindow).Assembly.GetName().Version!;
  private void LibrarySelectionChanged(object? s,SelectionChangedEventArgs e)
  {
   if(library.SelectedItem is Wallpaper wallpaper)LoadWallpaperOptions(wallpaper,null);

@@ -110,7 +110,7 @@ public record WallpaperOptions
     }
 
     /// <summary>Where the declared viewport sits in the actual desktop area (x, y, w, h, scale).</summary>
-    public static (int x, int y, int w, int h, double scale) Layout(
+    public static (int X, int Y, int W, int H, double Scale) Layout(
         int width, int height, WallpaperOptions o)
     {
         if (o.Fit == "responsive") return (0, 0, width, height, 1);
