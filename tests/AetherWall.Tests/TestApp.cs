@@ -79,6 +79,7 @@ public static class TestApp
     {
         var host = new BrowserHost(wallpaper);
         var window = new Window { Content = host, Width = 1100, Height = 720 };
+        window.Closed += (_, _) => host.Dispose();
         window.Show();
         await host.Ready.WaitAsync(TimeSpan.FromSeconds(30));
         return (window, host);
