@@ -57,11 +57,11 @@ public static class Library
         {
             using (var archive = ZipFile.OpenRead(path))
             {
-                if (archive.GetEntry("wallpaper.json") is null) throw new InvalidDataException("Paczka nie zawiera pliku wallpaper.json.");
                 foreach (var entry in archive.Entries)
                 {
-                    var target = SafePath(stage, entry.FullName.Replace('\\', '/'));
-                    if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\')) { Directory.CreateDirectory(target); continue; }
+                    var name = entry.FullName.Replace('\\', '/');
+                    var target = SafePath(stage, name);
+                    if (name.EndsWith('/')) { Directory.CreateDirectory(target); continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     entry.ExtractToFile(target, true);
                 }
@@ -70,7 +70,8 @@ public static class Library
             var destination = SafePath(Installed, w.Id);
             if (Directory.Exists(destination)) Directory.Delete(destination, true);
             Directory.Move(stage, destination);
-            return Read(destination);
+            w.Folder = destination;
+            return w;
         }
         finally { if (Directory.Exists(stage)) Directory.Delete(stage, true); }
     }

@@ -187,7 +187,7 @@ const makeToggle = () => {
   toggle.type = "button";
   toggle.title = "Edytuj pulpit";
   toggle.style.cssText = "all:initial;position:fixed;top:14px;right:14px;z-index:2147483647;box-sizing:border-box;width:38px;height:38px;border-radius:50%;border:1px solid rgba(255,255,255,.35);font:18px/36px 'Segoe UI Symbol',sans-serif;text-align:center;cursor:pointer";
-  toggle.addEventListener("click", () => post({kind:"edit", editing:!editing}));
+  toggle.addEventListener("click", () => post({kind:"edit", editing:true}));
   document.body.append(toggle);
   mode();
 };

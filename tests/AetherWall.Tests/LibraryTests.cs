@@ -7,13 +7,6 @@ namespace AetherWall.Tests;
 /// <summary>The library's rules, import and export as ImportClick and ExportClick call them.</summary>
 public class LibraryTests
 {
-    static string Temp()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "aetherwall-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     static string Zip(params (string Name, string Text)[] entries)
     {
         var path = Path.Combine(Temp(), "package.zip");
@@ -63,10 +56,7 @@ public class LibraryTests
     public void AnImportedFilmBecomesAVideoWallpaperWithItsParameters()
     {
         CleanData();
-        var film = Path.Combine(Temp(), "Mój film.mp4");
-        using (var asset = typeof(ModernWindow).Assembly.GetManifestResourceStream("AetherWall.TestAssets.video-test.mp4")!)
-        using (var output = File.Create(film)) asset.CopyTo(output);
-        var w = Library.Import(film);
+        var w = Library.Import(Film("Mój film.mp4"));
         Assert.True(w.IsVideo);
         Assert.Equal("Mój film", w.Title);
         Assert.Equal(15, w.Properties.Length);

@@ -10,8 +10,7 @@ public class MediaTests
     /// <summary>A page that keeps what the media API hands it.</summary>
     static Wallpaper Listener()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "aetherwall-media-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
+        var folder = Temp();
         File.WriteAllText(Path.Combine(folder, "index.html"), """
             <script>
             window.got = { audio: 0 };
@@ -30,7 +29,7 @@ public class MediaTests
     {
         // Bin 100 of the 1024-point transform at 44.1 kHz; MediaBridge's 64 bands are log-spaced over bins 1..511.
         const int rate = 44100, bin = 100;
-        var wav = Path.Combine(Path.GetTempPath(), "aetherwall-tone.wav");
+        var wav = Path.Combine(Temp(), "tone.wav");
         using (var writer = new WaveFileWriter(wav, WaveFormat.CreateIeeeFloatWaveFormat(rate, 1)))
             for (int i = 0; i < rate * 2; i++) writer.WriteSample((float)(0.5 * Math.Sin(2 * Math.PI * bin * i / 1024)));
         int band = (int)(64 * Math.Log(bin) / Math.Log(511));
@@ -67,7 +66,7 @@ public class MediaTests
     [Fact]
     public async Task TheNowPlayingSessionReachesThePageAndWithoutOneItIsEmptyAndStopped()
     {
-        var folder = Listener().Folder;
+        var folder = Temp();
         var cover = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
         File.WriteAllBytes(Path.Combine(folder, "cover.png"), cover);
         File.WriteAllText(Path.Combine(folder, "session.json"), """

@@ -106,10 +106,7 @@ public class PageTests
     public Task TheFilmPlaysAndTakesSpeedAndBrightness() => Ui(async () =>
     {
         CleanData();
-        var film = Path.Combine(Path.GetTempPath(), "aetherwall-film.mp4");
-        using (var asset = typeof(ModernWindow).Assembly.GetManifestResourceStream("AetherWall.TestAssets.video-test.mp4")!)
-        using (var output = File.Create(film)) asset.CopyTo(output);
-        var (window, host) = await Open(Library.Import(film));
+        var (window, host) = await Open(Library.Import(Film()));
         Assert.True(await Until(async () => await host.Eval("film.videoWidth===320&&film.currentTime>0") == "true"));
         await host.ApplyOptions(new WallpaperOptions { Values = { ["speed"] = Value(150), ["brightness"] = Value(120) } });
         Assert.Equal("true", await host.Eval("film.playbackRate===1.5&&film.style.filter.includes('brightness(120%)')"));

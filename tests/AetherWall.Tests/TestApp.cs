@@ -87,5 +87,22 @@ public static class TestApp
 
     public static async Task<string> Eval(this BrowserHost host, string script) => await host.Core!.ExecuteScriptAsync(script);
 
+    public static string Temp()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "aetherwall-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    /// <summary>The program's own test film, as a file a user would import.</summary>
+    public static string Film(string name = "film.mp4")
+    {
+        var film = Path.Combine(Temp(), name);
+        using var asset = typeof(ModernWindow).Assembly.GetManifestResourceStream("AetherWall.TestAssets.video-test.mp4")!;
+        using var output = File.Create(film);
+        asset.CopyTo(output);
+        return film;
+    }
+
     public static Wallpaper BuiltIn(string id) => Library.Read(Path.Combine(AppContext.BaseDirectory, "Wallpapers", id));
 }
