@@ -171,6 +171,10 @@ public partial class ModernWindow : Window
                 var script = Path.Combine(AppContext.BaseDirectory, "Workshop", "server.cjs");
                 workshopProcess = Process.Start(new ProcessStartInfo("node") { ArgumentList = { script },
                     UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(script)! });
+                // The key is kept from an earlier start, so waits up to 2 s until this server listens.
+                for (var i = 0; i < 20; i++)
+                    try { using var probe = new System.Net.Sockets.TcpClient(); await probe.ConnectAsync("127.0.0.1", 18742); break; }
+                    catch (System.Net.Sockets.SocketException) { await Task.Delay(100); }
             }
             var keyFile = Path.Combine(AppContext.BaseDirectory, "Workshop", "data", "publisher.key");
             // Waits up to 20 × 100 ms = 2 s for the server to write its key. If the key never

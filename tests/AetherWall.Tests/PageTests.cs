@@ -99,7 +99,6 @@ public class PageTests
 
         Click(manager, "Ustaw tapetę");
         Assert.True(await Until(() => Find<TextBlock>(manager, "Status").Text?.StartsWith("Nie udało się ustawić tapety: ") == true));
-        manager.CloseTest();
     });
 
     [Fact]

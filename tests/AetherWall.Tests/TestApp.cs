@@ -32,7 +32,16 @@ public static class TestApp
     public static async Task Ui(Func<Task> test)
     {
         await started.Value;
-        await Dispatcher.UIThread.InvokeAsync(test);
+        // Also closes what a failed test left open, so no workshop server it started outlives the run.
+        try { await Dispatcher.UIThread.InvokeAsync(test); }
+        finally
+        {
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                foreach (var window in ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows.OfType<ModernWindow>().ToList())
+                    window.CloseTest();
+            });
+        }
     }
 
     public static Task Ui(Action test) => Ui(() => { test(); return Task.CompletedTask; });

@@ -25,7 +25,6 @@ public class WindowTests
         Assert.NotNull(Find<Image>(window, "HeroImage").Source);
         Assert.Equal("Pokój archiwum", Find<TextBlock>(window, "SelectedTitle").Text);
         Assert.False(string.IsNullOrEmpty(Find<TextBlock>(window, "SelectedDescription").Text));
-        window.CloseTest();
     });
 
     [Fact]
@@ -40,7 +39,6 @@ public class WindowTests
             Assert.True(Find<Button>(window, page + "Nav").Classes.Contains("selected"));
         }
         Assert.Equal("Twoja biblioteka", Find<TextBlock>(window, "PageTitle").Text);
-        window.CloseTest();
     });
 
     [Fact]
@@ -55,7 +53,6 @@ public class WindowTests
         Find<TextBox>(window, "LibrarySearch").Text = "";
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(2, list.ItemCount);
-        window.CloseTest();
     });
 
     [Fact]
@@ -66,7 +63,6 @@ public class WindowTests
         Find<ListBox>(window, "LibraryList").SelectedIndex = 1;
         Assert.Equal(BuiltIn("aurora").Properties.Length, Find<StackPanel>(window, "PropertyFields").Children.Count);
         Assert.Equal("Zorza polarna", Find<TextBlock>(window, "ParameterTitle").Text);
-        window.CloseTest();
     });
 
     [Fact]
@@ -93,7 +89,6 @@ public class WindowTests
         Assert.Equal(15, Find<NumericUpDown>(again, "FrameLimit").Value);
         Assert.Equal("Oszczędny", Find<ComboBox>(again, "PerformanceProfile").SelectedItem);
         Assert.True(Find<CheckBox>(again, "Battery").IsChecked);
-        again.CloseTest();
     });
 
     [Fact]
@@ -105,7 +100,6 @@ public class WindowTests
         await Task.Delay(100);
         Assert.Equal("Widżety: Wpisz kolor #RRGGBB.", Find<TextBlock>(window, "Status").Text);
         Assert.False(File.Exists(WidgetSettings.PathFor(false)));
-        window.CloseTest();
     });
 
     /// <summary>

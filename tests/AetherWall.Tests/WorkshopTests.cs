@@ -13,6 +13,7 @@ public class WorkshopTests
 
     static async Task Start(ModernWindow window)
     {
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "Workshop", "data", "catalog.json"));
         Click(window, "Uruchom lokalny workshop");
         Assert.True(await Until(() => Status(window).EndsWith(" paczek.") && Find<TextBox>(window, "Publisher").Text?.Length == 64), Status(window));
     }
@@ -40,7 +41,6 @@ public class WorkshopTests
         Assert.True(await Until(() => Status(window) == "Tapeta zainstalowana z workshopu."), Status(window));
         Assert.Contains(Library.List(), w => w.Id == "aurora" && w.Folder.StartsWith(Library.Installed));
         Assert.Equal(3, Find<ListBox>(window, "LibraryList").ItemCount);
-        window.CloseTest();
     });
 
     [Fact]
@@ -67,7 +67,6 @@ public class WorkshopTests
         Find<TextBox>(window, "Publisher").Text = "wrong-key";
         Click(window, "Opublikuj wybraną tapetę");
         Assert.True(await Until(() => Status(window).StartsWith("Publikowanie:") && Status(window).Contains("403")), Status(window));
-        window.CloseTest();
     });
 
     /// <summary>A catalog on this machine that answers HTML at /page and lists a package whose checksum is wrong.</summary>
