@@ -13,7 +13,8 @@ public class WorkshopTests
 
     static async Task Start(ModernWindow window)
     {
-        File.Delete(Path.Combine(AppContext.BaseDirectory, "Workshop", "data", "catalog.json"));
+        var data = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Workshop", "data")).FullName;
+        File.Delete(Path.Combine(data, "catalog.json"));
         Click(window, "Uruchom lokalny workshop");
         Assert.True(await Until(() => Status(window).EndsWith(" paczek.") && Find<TextBox>(window, "Publisher").Text?.Length == 64), Status(window));
     }
