@@ -96,9 +96,6 @@ public class PageTests
         Click(manager, "Zapisz wydajność");
         await Task.Delay(300);
         Assert.InRange(await CountFrames(preview), 8, 20);
-
-        Click(manager, "Ustaw tapetę");
-        Assert.True(await Until(() => Find<TextBlock>(manager, "Status").Text?.StartsWith("Nie udało się ustawić tapety: ") == true));
     });
 
     [Fact]

@@ -143,16 +143,17 @@ public class WindowTests
     }
 
     [Fact]
-    public async Task TheSelfTestPassesUpToTheDesktopStage()
+    public async Task TheSelfTestPassesItsDesktopStageAndStopsAtTheShell()
     {
         using var run = Start("--self-test");
         await run.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(120));
         using var result = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(Program, "self-test.json")));
         var checks = result.RootElement.GetProperty("checks");
-        foreach (var check in new[] { "ui", "navigation", "framework", "browser", "properties", "resolution", "persistence" })
+        foreach (var check in new[] { "ui", "navigation", "framework", "browser", "properties", "resolution", "persistence", "desktop" })
             Assert.True(checks.TryGetProperty(check, out _), check);
-        Assert.False(checks.TryGetProperty("desktop", out _));
-        Assert.StartsWith("System.DllNotFoundException", result.RootElement.GetProperty("error").GetString());
+        Assert.False(checks.TryGetProperty("desktopInput", out _));
+        // Shell.Application has no ProgID here, so the stage after the desktop one stops at creating it.
+        Assert.StartsWith("System.ArgumentNullException: Value cannot be null. (Parameter 'type')", result.RootElement.GetProperty("error").GetString());
     }
 
     /// <summary>The program's own build output, so its runs keep their own data and browser profile.</summary>
