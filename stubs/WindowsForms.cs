@@ -1,7 +1,7 @@
 // Linux build's stand-in for the System.Windows.Forms, System.Drawing.Icon/SystemIcons, Accessibility and
 // Microsoft.Win32.SystemEvents members the program uses. Screens come from AETHERWALL_SCREENS (e.g.
-// "1920x1080,1280x1024", side by side, the first primary); tray, dialog, window hooks and system events are
-// plain, as there is no Windows shell here.
+// "1920x1080,1280x1024", side by side, the first primary); the colour dialog is zenity's; tray, window hooks and
+// system events are plain, as there is no Windows shell here.
 using System.Drawing;
 
 namespace System.Windows.Forms
@@ -40,8 +40,24 @@ namespace System.Windows.Forms
     {
         public bool FullOpen { get; set; }
         public Color Color { get; set; }
-        /// <summary>There is no Windows colour dialog here; it closes at once without a choice.</summary>
-        public DialogResult ShowDialog() => DialogResult.Cancel;
+        /// <summary>
+        /// Debian's zenity shows the colour dialog, starting from Color, and this waits for it as the modal Windows
+        /// dialog does. It prints the choice as rgb(r,g,b); closed without one, or with no zenity, it is Cancel.
+        /// </summary>
+        public DialogResult ShowDialog()
+        {
+            try
+            {
+                var info = new Diagnostics.ProcessStartInfo("zenity") { RedirectStandardOutput = true, ArgumentList = { "--color-selection", $"--color=#{Color.R:X2}{Color.G:X2}{Color.B:X2}" } };
+                using var zenity = Diagnostics.Process.Start(info)!;
+                var rgb = Text.RegularExpressions.Regex.Match(zenity.StandardOutput.ReadToEnd(), @"(\d+),(\d+),(\d+)");
+                zenity.WaitForExit();
+                if (zenity.ExitCode != 0 || !rgb.Success) return DialogResult.Cancel;
+                Color = Color.FromArgb(int.Parse(rgb.Groups[1].Value), int.Parse(rgb.Groups[2].Value), int.Parse(rgb.Groups[3].Value));
+                return DialogResult.OK;
+            }
+            catch (ComponentModel.Win32Exception) { return DialogResult.Cancel; }
+        }
         public void Dispose() { }
     }
 
