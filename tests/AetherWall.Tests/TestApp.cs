@@ -113,5 +113,23 @@ public static class TestApp
         return film;
     }
 
+    /// <summary>True in a test process that RunAlone started.</summary>
+    public static bool Alone => Environment.GetEnvironmentVariable("AETHERWALL_TEST_ALONE") is not null;
+
+    /// <summary>
+    /// Runs one test in a test process of its own, with these settings added: for what ends the UI thread, or what
+    /// the process reads once, such as its proxy and certificates.
+    /// </summary>
+    public static async Task RunAlone(Type type, string test, params (string Name, string Value)[] settings)
+    {
+        // Its runner reports on its own output, kept apart from this process's, which the test adapter reads.
+        var info = new ProcessStartInfo("dotnet") { ArgumentList = { type.Assembly.Location, "-method", type.FullName + "." + test }, Environment = { ["AETHERWALL_TEST_ALONE"] = "1" }, RedirectStandardOutput = true };
+        foreach (var (name, value) in settings) info.Environment[name] = value;
+        using var child = Process.Start(info)!;
+        var report = child.StandardOutput.ReadToEndAsync();
+        await child.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(120));
+        Assert.True(child.ExitCode == 0, await report);
+    }
+
     public static Wallpaper BuiltIn(string id) => Library.Read(Path.Combine(AppContext.BaseDirectory, "Wallpapers", id));
 }

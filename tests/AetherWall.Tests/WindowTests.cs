@@ -108,21 +108,19 @@ public class WindowTests
     [Fact]
     public async Task QuitSavesTheSettingsAndEndsTheProgram()
     {
-        if (Environment.GetEnvironmentVariable("QUIT_IN_THIS_PROCESS") is null)
+        if (!Alone)
         {
-            var info = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(WindowTests).Assembly.Location, "-method", typeof(WindowTests).FullName + "." + nameof(QuitSavesTheSettingsAndEndsTheProgram) }, Environment = { ["QUIT_IN_THIS_PROCESS"] = "1" } };
-            using var child = Process.Start(info)!;
-            await child.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(120));
-            Assert.Equal(0, child.ExitCode);
+            await RunAlone(typeof(WindowTests), nameof(QuitSavesTheSettingsAndEndsTheProgram));
             return;
         }
         var exited = false;
-        await Ui(() =>
+        // The UI thread has ended, so closing what the test left open is cancelled.
+        await Assert.ThrowsAsync<TaskCanceledException>(() => Ui(() =>
         {
             var window = Manager();
             ((ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Exit += (_, _) => exited = true;
             Click(window, "Zakończ program");
-        });
+        }));
         Assert.True(exited);
         Assert.True(File.Exists(Path.Combine(Library.Root, "settings.json")));
     }
