@@ -78,19 +78,23 @@ __attribute__((constructor)) static void start(void)
     add(u"SHELLDLL_DefView", u"", progman, desktop, 1);
 }
 
-uint16_t RegisterClassEx(const WindowClass *cls)
+static int registered(const wchar *name)
 {
     for (int i = 0; i < classCount; i++)
-        if (same(classes[i], cls->name)) return errno = 1410, 0; // ERROR_CLASS_ALREADY_EXISTS
+        if (same(classes[i], name)) return 1;
+    return 0;
+}
+
+uint16_t RegisterClassEx(const WindowClass *cls)
+{
+    if (registered(cls->name)) return errno = 1410, 0; // ERROR_CLASS_ALREADY_EXISTS
     if (classCount == 64) return errno = 8, 0;
     copy(classes[classCount], cls->name, 64);
     return 0xC000 + classCount++;
 }
 intptr_t CreateWindowEx(uint32_t ex, const wchar *cls, const wchar *title, uint32_t style, int32_t x, int32_t y, int32_t width, int32_t height, intptr_t parent, intptr_t menu, intptr_t instance, intptr_t data)
 {
-    int known = 0;
-    for (int i = 0; i < classCount; i++) known |= same(classes[i], cls);
-    if (!known) return errno = 1407, 0; // ERROR_CANNOT_FIND_WND_CLASS
+    if (!registered(cls)) return errno = 1407, 0; // ERROR_CANNOT_FIND_WND_CLASS
     if (count == Most) return errno = 8, 0;
     return add(cls, title, parent, (Rect){ x, y, x + width, y + height }, (style & 0x10000000) != 0);
 }
