@@ -118,7 +118,8 @@ window.chrome.webview.addEventListener("message",event=>{
         if (mediaWanted && mediaEnabled)
         {
             timeline.Start();
-            _ = UpdateMedia();
+            // A channel subscribed while paused has no session manager yet.
+            _ = manager is null ? StartMedia() : UpdateMedia();
         }
     }
     private void StartAudio()

@@ -86,6 +86,20 @@ public class MediaTests
             Assert.Equal((12.5, 200.0), (got.GetProperty("Timeline").GetProperty("position").GetDouble(), got.GetProperty("Timeline").GetProperty("duration").GetDouble()));
             window.Close();
         });
+        // A page that subscribes while paused gets the session once it is resumed.
+        var late = Temp();
+        File.WriteAllText(Path.Combine(late, "index.html"), "<script>window.got = {};</script>");
+        await Ui(async () =>
+        {
+            var (window, host) = await Open(new Wallpaper("mediatest", "Media", "Test", "", "index.html", 1) { Folder = late });
+            Assert.True(await host.Pause(true));
+            host.Core!.Resume();
+            await host.Eval("wallpaperRegisterMediaPropertiesListener(data => got.Properties = data)");
+            await host.Pause(false);
+            Assert.True(await Until(async () => (await Got(host)).TryGetProperty("Properties", out var properties) &&
+                properties.GetProperty("title").GetString() == "Piosenka"));
+            window.Close();
+        });
         Environment.SetEnvironmentVariable("AETHERWALL_MEDIA_SESSION", null);
         await Ui(async () =>
         {
