@@ -1,146 +1,56 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Data;
+using Avalonia.Controls.Primitives;
+using Avalonia.Threading;
+using AetherWall.Web;
+using Microsoft.Win32;
+using System.CodeDom.Compiler;
+using NotifyIcon = System.Windows.Forms.NotifyIcon;
+using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
+using Screen = System.Windows.Forms.Screen;
+using System.ComponentModel;
+using Avalonia.Interactivity;
+using System.Security.Cryptography; using System.IO.Compression; using Avalonia.Platform.Storage;
+using Avalonia.Markup.Xaml;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
-
-namespace AetherWall;
-
-public partial class ModernWindow
-{
-    private partial class XamlClosure_2
-    {
-        public static object Build_2(System.IServiceProvider c)
-        {
-            // Each card takes 246 px across (236 wide plus a 10 px right margin). Clipping keeps
-            // the UniformToFill preview from drawing past the card's edges.
-            var card = new Border
-            {
-                Width = 236,
-                Margin = new Thickness(0, 0, 10, 12),
-                ClipToBounds = true
-            };
-            card.Classes.Add("card");
-
-            var content = new StackPanel();
-            card.Child = content;
-
-            var previewArea = new Grid
-            {
-                Height = 142,
-                Background = new ImmutableSolidColorBrush(0xFF242B37u)
-            };
-            content.Children.Add(previewArea);
-
-            var preview = new Image
-            {
-                Stretch = Stretch.UniformToFill
-            };
-            // Paths resolve against each item's DataContext; a path the item lacks leaves the
-            // control at its default.
-            preview.Bind(Image.SourceProperty, new Binding("PreviewBitmap"));
-            previewArea.Children.Add(preview);
-
-            var badge = new Border
-            {
-                VerticalAlignment = VerticalAlignment.Top,
-                HorizontalAlignment = HorizontalAlignment.Left,
-                Margin = new Thickness(12, 12, 12, 12),
-                Background = new ImmutableSolidColorBrush(0xD9101621u),
-                CornerRadius = new CornerRadius(6, 6, 6, 6),
-                Padding = new Thickness(7, 4, 7, 4)
-            };
-            // Grid children overlap in the order added, so the badge must come after the image to
-            // stay on top.
-            previewArea.Children.Add(badge);
-
-            var mode = new TextBlock
-            {
-                FontSize = 10,
-                FontWeight = FontWeight.Bold,
-                LetterSpacing = 1
-            };
-            mode.Bind(TextBlock.TextProperty, new Binding("TypeLabel"));
-            badge.Child = mode;
-
-            var details = new StackPanel
-            {
-                Margin = new Thickness(16, 16, 16, 16),
-                Spacing = 7
-            };
-            content.Children.Add(details);
-
-            var title = new TextBlock
-            {
-                FontSize = 18,
-                FontWeight = FontWeight.SemiBold
-            };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
-            details.Children.Add(title);
-
-            var subtitle = new TextBlock
-            {
-                FontSize = 12
-            };
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Description"));
-            // No Foreground is set here; the colour comes from a style matching the "muted" class.
-            subtitle.Classes.Add("muted");
-            details.Children.Add(subtitle);
-
-            // The gap from subtitle to hint is 27 px: 7 spacing + 6 margin + 1 line + 6 margin + 7
-            // spacing.
-            var divider = new Border
-            {
-                Height = 1,
-                Background = new ImmutableSolidColorBrush(0xFF293342u),
-                Margin = new Thickness(0, 6, 0, 6)
-            };
-            details.Children.Add(divider);
-
-            var action = new TextBlock
-            {
-                FontSize = 11
-            };
-            action.Bind(TextBlock.TextProperty, new Binding("DetailsLabel"));
-            action.Classes.Add("muted");
-            details.Children.Add(action);
-
-            return card;
-        }
-
-        public static object Build_3(System.IServiceProvider c)
-        {
-            var panel = new StackPanel
-            {
-                Margin = new Thickness(10, 10, 10, 10),
-                Spacing = 4
-            };
-
-            var title = new TextBlock
-            {
-                FontSize = 17,
-                FontWeight = FontWeight.SemiBold
-            };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
-            panel.Children.Add(title);
-
-            var subtitle = new TextBlock();
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Author"));
-            subtitle.Classes.Add("muted");
-            panel.Children.Add(subtitle);
-
-            // Wrapping happens only when the panel is given a finite width; otherwise the text
-            // stays on one line.
-            var description = new TextBlock
-            {
-                TextWrapping = TextWrapping.Wrap,
-                FontSize = 12
-            };
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
-            panel.Children.Add(description);
-
-            return panel;
-        }
-    }
-}
+using Avalonia.Media.Imaging;
+using Avalonia.Utilities;
+using AetherWall;
+using System.IO;
+using System.Linq;
+using System.Collections.Generic;
+using System;namespace AetherWall;public partial class ModernWindow:Window{[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? ActiveWallpaper;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? PageTitle;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? PageSubtitle;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ComboBox? Monitors;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ScrollViewer? MainScroll;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal StackPanel? LibraryPage;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBox? LibrarySearch;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? LibraryCount;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ListBox? LibraryList;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal Image? HeroImage;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? SelectedTitle;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? SelectedDescription;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal StackPanel? ParametersPage;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? ParameterTitle;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal StackPanel? PropertyFields;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ComboBox? FitMode;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal NumericUpDown? CanvasWidth;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal NumericUpDown? CanvasHeight;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? DisplayInfo;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? Compatibility;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal StackPanel? WidgetsPage;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? ClockWidget;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? NoteWidget;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? TasksWidget;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ComboBox? WidgetSize;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ComboBox? WidgetTheme;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ComboBox? WidgetTarget;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBox? WidgetAccent;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal Slider? WidgetOpacity;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal Slider? WidgetFont;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal Slider? WidgetRadius;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? WidgetHeading;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? WidgetShadow;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal StackPanel? WorkshopPage;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBox? Catalog;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ListBox? WorkshopList;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBox? Publisher;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal StackPanel? SettingsPage;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal StackPanel? MonitorCards;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? Fullscreen;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? Battery;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? Restore;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal ComboBox? PerformanceProfile;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal NumericUpDown? FrameLimit;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal NumericUpDown? IdleFrameLimit;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal NumericUpDown? IdleSeconds;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? EnableAudio;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? EnableMedia;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? ReducedMotion;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal NumericUpDown? AudioRate;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? SoftwareRender;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? LowerPriority;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal CheckBox? PauseMaximized;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? UpdateStatus;[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator","12.1.3.0")]internal TextBlock? Status;void LibrarySearchChanged(object?s,TextChangedEventArgs e){if(library==null)return;string q=this.FindControl<TextBox>("LibrarySearch")!.Text??"";var selected=library.SelectedItem;var m=allWallpapers.Where(w=>(w.Title+" "+w.Author+" "+w.Description).Contains(q,StringComparison.OrdinalIgnoreCase)).ToList();library.ItemsSource=m;library.SelectedItem=selected;if(library.SelectedIndex<0&&m.Count>0)library.SelectedIndex=0;this.FindControl<TextBlock>("LibraryCount")!.Text=m.Count+" wyników";}readonly ListBox?library,workshop;readonly TextBlock?status;readonly TextBox?publisher,catalog;readonly ComboBox?monitors;readonly CheckBox?battery,restore,fullscreen;readonly DispatcherTimer timer=new(){Interval=TimeSpan.FromSeconds(2)};readonly NotifyIcon tray=new();readonly HttpClient http=new(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromSeconds(30)};
+Window? editorWindow;BrowserHost? editorWeb;  Wallpaper? editorWallpaper; Process? workshopProcess;UpdateManifest? availableUpdate;bool updateBusy;const string UpdateFeed="https://downloads.example/soft/aetherwall/downloads/latest.json";static readonly Version RunningVersion=typeof(ModernWindow).Assembly.GetName().Version??new Version(0,0,0,0);readonly Dictionary<string,DesktopSession> sessions=new();List<Wallpaper> allWallpapers=new();bool manualPause,sessionLocked,busy,quitting,creating;
+  const string InstallScript="param([string]$Target,[string]$Stage,[int]$AppPid)\n$ErrorActionPreference='Stop'\n$targetRoot=[IO.Path]::GetFullPath($Target).TrimEnd('\\')\n$stageRoot=[IO.Path]::GetFullPath($Stage)\n$updatesRoot=Join-Path $targetRoot 'Data\\Updates'\nif(-not $stageRoot.StartsWith($updatesRoot+'\\',[StringComparison]::OrdinalIgnoreCase) -or -not (Test-Path -LiteralPath (Join-Path $stageRoot 'AetherWall.exe'))){throw 'Invalid update paths'}\n$backup=Join-Path (Split-Path $stageRoot) 'backup'\n$log=Join-Path (Split-Path $stageRoot) 'install.log'\ntry {\n $old=Get-Process -Id $AppPid -ErrorAction SilentlyContinue\n if($old){if(-not $old.WaitForExit(60000)){throw 'Application did not close'}}\n New-Item -ItemType Directory -Path $backup -Force | Out-Null\n foreach($file in Get-ChildItem -LiteralPath $stageRoot -Recurse -File){\n  $relative=$file.FullName.Substring($stageRoot.Length).TrimStart('\\')\n  if($relative.StartsWith('Data\\',[StringComparison]::OrdinalIgnoreCase)){throw 'User data in release'}\n  $destination=Join-Path $targetRoot $relative\n  $saved=Join-Path $backup $relative\n  if(Test-Path -LiteralPath $destination){New-Item -ItemType Directory -Path (Split-Path $saved) -Force | Out-Null;Copy-Item -LiteralPath $destination -Destination $saved -Force}\n  New-Item -ItemType Directory -Path (Split-Path $destination) -Force | Out-Null\n  Copy-Item -LiteralPath $file.FullName -Destination $destination -Force\n }\n 'Installation completed' | Set-Content -LiteralPath $log\n Start-Process -FilePath (Join-Path $targetRoot 'AetherWall.exe') -WorkingDirectory $targetRoot -WindowStyle Hidden\n} catch {\n $_.Exception.Message | Set-Content -LiteralPath $log\n if(Test-Path -LiteralPath $backup){foreach($file in Get-ChildItem -LiteralPath $backup -Recurse -File){$relative=$file.FullName.Substring($backup.Length).TrimStart('\\');Copy-Item -LiteralPath $file.FullName -Destination (Join-Path $targetRoot $relative) -Force}}\n Start-Process -FilePath (Join-Path $targetRoot 'AetherWall.exe') -WorkingDirectory $targetRoot -WindowStyle Hidden\n}";
+  readonly Dictionary<string,Func<JsonElement>> propertyReaders=new();
+  WallpaperOptions? selectedOptions;
+  bool performanceLoading;public ModernWindow(){InitializeComponent();library=this.FindControl<ListBox>("LibraryList");workshop=this.FindControl<ListBox>("WorkshopList");status=this.FindControl<TextBlock>("Status");catalog=this.FindControl<TextBox>("Catalog");publisher=this.FindControl<TextBox>("Publisher");monitors=this.FindControl<ComboBox>("Monitors");battery=this.FindControl<CheckBox>("Battery");fullscreen=this.FindControl<CheckBox>("Fullscreen");restore=this.FindControl<CheckBox>("Restore");monitors!.ItemsSource=System.Windows.Forms.Screen.AllScreens.Select(s=>s.DeviceName+" · "+s.Bounds.Width+" × "+s.Bounds.Height+(s.Primary?" · główny":"")).ToArray();monitors.SelectedIndex=Array.FindIndex(System.Windows.Forms.Screen.AllScreens,s=>s.Primary);monitors.SelectionChanged+=(_,_)=>{if(library?.SelectedItem is Wallpaper selected)LoadWallpaperOptions(selected);UpdateMonitorCards();};Reload();LoadWidgetsPanel();LoadPerformancePanel();UpdateMonitorCards();try{if(PerformanceSettings.Load().LowPriority)Process.GetCurrentProcess().PriorityClass=ProcessPriorityClass.BelowNormal;}catch{}tray.Icon=System.Drawing.SystemIcons.Application;tray.Text="AetherWall";tray.Visible=true;tray.DoubleClick+=(_,_)=>Dispatcher.UIThread.Post(()=>{Show();Activate();});var menu=new ContextMenuStrip();menu.Items.Add("Otwórz",null,(_,_)=>Dispatcher.UIThread.Post(()=>{Show();Activate();}));menu.Items.Add("Zakończ",null,(_,_)=>Dispatcher.UIThread.Post(Quit));tray.ContextMenuStrip=menu;Closing+=(_,e)=>{if(!quitting){e.Cancel=true;Hide();}};
+  library.ItemsPanel=WrapItemsPanel;library.ItemTemplate=new Avalonia.Controls.Templates.FuncDataTemplate<object>((_,_)=>(Control)XamlClosure_2.Build_2(null!));workshop!.ItemTemplate=new Avalonia.Controls.Templates.FuncDataTemplate<object>((_,_)=>(Control)XamlClosure_2.Build_3(null!));
+  timer.Tick+=async (_,_)=>{try{await Policy();}catch(Exception ex){status!.Text=ex.Message;}};timer.Start();SystemEvents.SessionSwitch+=SessionSwitch;SystemEvents.DisplaySettingsChanged+=DisplayChanged;
+  Opened+=async (_,_)=>{try{
+                string settingsPath=Path.Combine(Library.Root,"settings.json");
+                if(!File.Exists(settingsPath))return;
+                var settings=JsonSerializer.Deserialize<SavedSettings>(File.ReadAllText(settingsPath),Library.Json);
+                if(settings==null)return;
+                battery!.IsChecked=settings.Battery;fullscreen!.IsChecked=settings.Fullscreen;restore!.IsChecked=settings.Restore;
+                catalog!.Text=settings.Catalog=="http://127.0.0.1:18742/catalog.json"?"https://downloads.example/soft/aetherwall/api/catalog.json":settings.Catalog;
+                int index=Array.FindIndex(System.Windows.Forms.Screen.AllScreens,x=>x.DeviceName==settings.Monitor);if(index>=0)monitors!.SelectedIndex=index;
+                foreach(var item in library!.Items.OfType<Wallpaper>())if(item.Id==settings.Wallpaper)library.SelectedItem=item;
+                if(settings.Restore&&!string.IsNullOrEmpty(settings.Wallpaper)&&!Environment.GetCommandLineArgs().Contains("--self-test"))await RestoreWallpapers(settings);
+            }catch(Exception error){status!.Text="Ustawienia: "+error.Message;}};}
+  void Page(string name,string title,string subtitle){foreach(string page in new[]{"Library","Parameters","Widgets","Workshop","Settings"}){this.FindControl<StackPanel>(page+"Page")!.IsVisible=page==name;this.FindControl<Button>(page+"Nav")!.Classes.Set("selected",page==name);}this.FindControl<ScrollViewer>("MainScroll")!.Offset=new Avalonia.Vector(0,0);this.FindControl<TextBlock>("PageTitle")!.Text=title;this.FindControl<TextBlock>("PageSubtitle")!.Text=subtitle;}
+  void ShowLibrary(object?s,RoutedEventArgs e)=>Page("Library","Twoja biblioteka","Wybierz klimat dla swojego pulpitu.");void ShowWorkshop(object?s,RoutedEventArgs e)=>Page("Workshop","Odkrywaj i udostępniaj","Własny katalog tapet, na Twoich zasadach.");void ShowSettings(object?s,RoutedEventArgs e)=>Page("Settings","Ustawienia","Dostosuj silnik do swojego komputera.");void ShowParameters(object?s,RoutedEventArgs e)=>Page("Parameters","Parametry tapety","Wygląd i dopasowanie wybranej tapety.");void ShowWidgets(object?s,RoutedEventArgs e){LoadWidgetsPanel(); Page("Widgets","Widżety pulpitu","Wszystko, co potrzebne, na wyciągnięcie ręki.");}
+  void WallpaperSelected(object? s,SelectionChangedEventArgs e){if(library?.SelectedItem is not Wallpaper w)return;
+                var hero=this.FindControl<Image>("HeroImage")!;
+                if(w.Id=="archiveroom")hero.Source=new Bitmap(Avalonia.Platform.AssetLoader.Open(new Uri("avares://AetherWall/Modern/Assets/archiveroom.png")));
+                else{string preview=Path.Combine(w.Folder,"preview.png");if(File.Exists(preview)){using var stream=File.OpenRead(preview);hero.Source=Bitmap.DecodeToWidth(stream,960,BitmapInterpolationMode.HighQuality);}else hero.Source=null;}
+                this.FindControl<TextBlock>("SelectedTitle")!.Text=w.Title;this.FindControl<TextBlock>("SelectedDescription")!.Text=w.Description;LoadWallpaperOptions(w);}
+  void Reload(){allWallpapers=Library.List();library!.ItemsSource=allWallpapers;if(allWallpapers.Count>0)library.SelectedIndex=0;this.FindControl<TextBlock>("LibraryCount")!.Text=allWallpapers.Count+" "+(allWallpapers.Count==1?"tapeta":"tapety");}
+  Wallpaper Selected() => library?.SelectedItem as Wallpaper ?? throw new InvalidOperationException("Wybierz tapetę.");Screen Screen() => System.Windows.Forms.Screen.AllScreens[Math.Clamp(monitors!.SelectedIndex,0,System.Windows.Forms.Screen.AllScreens.Length-1)];
+  void InitializeComponent()=>AvaloniaXamlLoader.Load(this);
+  void SessionSwitch(object? sender,SessionSwitchEventArgs e)=>sessionLocked=e.Reason==SessionSwitchReason.SessionLock||(e.Reason!=SessionSwitchReason.SessionUnlock&&sessionLocked);async void ApplyClick(object? s,RoutedEventArgs e)=>await Apply();
+  }

@@ -1,125 +1,76 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Text.RegularExpressions;
+using Avalonia.Media.Imaging;
+using System.IO;
+using Avalonia.Platform;
 
 namespace AetherWall;
 
-/// <summary>One declared customizable option of a wallpaper.</summary>
-public record WallpaperProperty
+/// <summary>Pojedyncza tapeta w bibliotece.</summary>
+public record Wallpaper(string Id, string Title, string Author, string Description, string Entry, int Version)
 {
-    public string Key { get; init; } = "";
-    public string Label { get; init; } = "";
-    public string Type { get; init; } = "text"; // slider | bool | color | text | choice
-    public JsonElement Default { get; init; }
-    public double Min { get; init; }
-    public double Max { get; init; } = 100;
-    public double Step { get; init; } = 1;
-    public string[] Options { get; init; } = Array.Empty<string>();
-}
+    /// <summary>
+    /// Any value other than "video", including unknown ones, is treated as a web wallpaper by
+    /// IsVideo and the labels.
+    /// </summary>
+    public string Type { get; init; } = "web";
 
-/// <summary>Resolution and display support declared by a wallpaper.</summary>
-public record DisplaySupport
-{
-    public int Width { get; init; } = 1920;
-    public int Height { get; init; } = 1080;
-    public int MinWidth { get; init; }
-    public int MinHeight { get; init; }
-    public string[] AspectRatios { get; init; } = Array.Empty<string>();
-    public bool Responsive { get; init; } = true;
-}
+    /// <summary>Czy tapeta jest filmem, a nie stroną.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsVideo => Type == "video";
 
-/// <summary>Saved choices for one wallpaper (no monitor = global settings).</summary>
-public record WallpaperOptions
-{
-    public string Fit { get; set; } = "responsive"; // responsive | contain | cover
-    public int Width { get; set; } = 1920;
-    public int Height { get; set; } = 1080;
-    public Dictionary<string, JsonElement> Values { get; set; } = new();
+    /// <summary>False oznacza tapetę bez obsługi widżetów.</summary>
+    public bool SupportsWidgets { get; init; } = true;
+
+    /// <summary>Parametry tapety. Puste dla tapet bez nich.</summary>
+    public WallpaperProperty[] Properties { get; init; } = [];
+
+    /// <summary>Wymiary, dla których tapeta była projektowana.</summary>
+    public DisplaySupport Display { get; init; } = new();
+
+    /// <summary>Folder, w którym leży tapeta na dysku. Ustawiane podczas wczytywania biblioteki.</summary>
+    public string Folder { get; set; } = "";
+
+    /// <summary>Bitmapa podglądu wczytana raz i zbuforowana.</summary>
+    private Bitmap? preview;
 
     /// <summary>
-    /// Per-monitor files add a dash and the first 12 hex characters of the SHA-256 of the monitor
-    /// name to the id; the global file has no suffix.
+    /// The decoded bitmap is runtime state only and is never written to the library JSON.
     /// </summary>
-    static string SettingsPath(Wallpaper w, string? monitor) => Path.Combine(Library.Root,
-        "WallpaperSettings", w.Id + (monitor == null ? "" : "-" + Convert.ToHexString(
-            SHA256.HashData(Encoding.UTF8.GetBytes(monitor))).Substring(0, 12)) + ".json");
-
-    /// <summary>
-    /// Load options, checking a per-monitor override first, then global, then defaults.
-    /// Every value is validated against the wallpaper's declared property constraints;
-    /// missing, malformed or out-of-range saved values are replaced by the declared defaults
-    /// where a default exists.
-    /// </summary>
-    public static WallpaperOptions Load(Wallpaper w, string? monitor = null)
+    [System.Text.Json.Serialization.JsonIgnore]
+    public Bitmap? PreviewBitmap
     {
-        var o = new WallpaperOptions { Width = w.Display.Width, Height = w.Display.Height };
-        var path = SettingsPath(w, monitor);                       // monitor override first
-        // The global file is used only when the monitor file is missing; an unreadable monitor
-        // file yields defaults instead.
-        if (!File.Exists(path) && monitor != null) path = SettingsPath(w, null); // global fallback
-        try
+        get
         {
-            if (File.Exists(path))
-                o = JsonSerializer.Deserialize<WallpaperOptions>(File.ReadAllText(path), Library.Json) ?? o;
-        }
-        catch { /* keep defaults */ }
-        // Besides bounding sizes, this keeps Width and Height positive so Layout never divides by
-        // zero.
-        o.Width = Math.Clamp(o.Width, 320, 16384);
-        o.Height = Math.Clamp(o.Height, 240, 16384);
-        if (o.Fit != "responsive" && o.Fit != "contain" && o.Fit != "cover") o.Fit = "responsive";
-        // A saved "values": null would otherwise break the loop below.
-        o.Values ??= new();
-        foreach (var prop in w.Properties)
-        {
-            // Validate saved value against declared constraints; use the default if invalid.
-            bool valid = o.Values.TryGetValue(prop.Key, out var saved);
-            if (valid)
+            // Only a loaded bitmap is cached. A missing preview returns null uncached, so the file
+            // check repeats on every access.
+            if (preview is not null) return preview;
+            // This wallpaper's preview comes from the app assets and ignores Folder.
+            if (Id == "archiveroom")
             {
-                // The ValueKind check must come first, because TryGetDouble and GetString throw on
-                // elements of another kind.
-                valid = prop.Type switch
-                {
-                    "slider" => saved.ValueKind == JsonValueKind.Number
-                        && saved.TryGetDouble(out var d) && double.IsFinite(d)
-                        && d >= prop.Min && d <= prop.Max,
-                    "bool" => saved.ValueKind is JsonValueKind.True or JsonValueKind.False,
-                    "choice" => saved.ValueKind == JsonValueKind.String
-                        && prop.Options.Contains(saved.GetString()),
-                    "color" => saved.ValueKind == JsonValueKind.String
-                        && Regex.IsMatch(saved.GetString() ?? "", @"^#[0-9a-fA-F]{6}$"),
-                    _ => saved.ValueKind == JsonValueKind.String,
-                };
+                // Podgląd tej tapety jest wbudowany w zasoby aplikacji.
+                return preview = new Bitmap(AssetLoader.Open(new Uri("avares://AetherWall/Modern/Assets/archiveroom.png")));
             }
-            // Without a declared default, an invalid saved value is left as found; undeclared keys
-            // are kept untouched.
-            if (!valid && prop.Default.ValueKind != JsonValueKind.Undefined)
-                o.Values[prop.Key] = prop.Default.Clone();
+            // Podgląd dekodowany od razu do szerokości 480 px.
+            var path = Path.Combine(Folder, "preview.png");
+            if (!File.Exists(path)) return null;
+            // The using releases the file handle once decoding is done.
+            using var stream = File.OpenRead(path);
+            // The height follows the aspect ratio, so a 1920 × 1080 preview becomes 480 × 270.
+            return preview = Bitmap.DecodeToWidth(stream, 480, Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
         }
-        return o;
     }
 
-    public void Save(Wallpaper w, string? monitor = null)
-    {
-        var path = SettingsPath(w, monitor);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonSerializer.Serialize(this, Library.Json));
-    }
+    /// <summary>Etykieta techniczna podglądu: typ pliku i rozdzielczość zapisana w metadanych tapety.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string FormatLabel => $"{(IsVideo ? "MP4" : "WEB")}  /  {Display.Width} × {Display.Height}";
 
-    /// <summary>Where the declared viewport sits in the actual desktop area (x, y, w, h, scale).</summary>
-    public static (int X, int Y, int W, int H, double Scale) Layout(
-        int width, int height, WallpaperOptions o)
-    {
-        if (o.Fit == "responsive") return (0, 0, width, height, 1);
-        // O.Width and o.Height must be positive, as Load ensures. For a 1920x1200 desktop and a
-        // 1920x1080 viewport, contain gives s=1 at (0,60), while cover gives s≈1.111 and 2133x1200
-        // at (-106,0).
-        var sx = (double)width / o.Width; var sy = (double)height / o.Height;
-        var s = o.Fit == "cover" ? Math.Max(sx, sy) : Math.Min(sx, sy);
-        var w = (int)Math.Round(o.Width * s); var h = (int)Math.Round(o.Height * s);
-        return ((width - w) / 2, (height - h) / 2, w, h, Math.Clamp(s, 0.25, 5));
-    }
+    /// <summary>Jedno słowo wyświetlane jako znacznik WEB/MP4.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string TypeLabel => IsVideo ? "MP4" : "WEB";
+
+    /// <summary>Wiersz pod opisem: liczba parametrów i obsługa widżetów.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string DetailsLabel =>
+        $"{Properties.Length} parametrów · {(SupportsWidgets ? "obsługa widżetów" : "bez widżetów")}";
+
+    public override string ToString() => $"{Title}  ·  {Author}";
 }
