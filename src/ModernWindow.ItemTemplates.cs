@@ -9,9 +9,9 @@ namespace AetherWall;
 
 public partial class ModernWindow
 {
-    private partial class XamlClosure_2
+    private static class ItemTemplates
     {
-        public static object Build_2(System.IServiceProvider c)
+        public static Control LibraryCard()
         {
             // Each card takes 246 px across (236 wide plus a 10 px right margin). Clipping keeps
             // the UniformToFill preview from drawing past the card's edges.
@@ -109,7 +109,7 @@ public partial class ModernWindow
             return card;
         }
 
-        public static object Build_3(System.IServiceProvider c)
+        public static Control WorkshopEntry()
         {
             var panel = new StackPanel
             {
