@@ -56,14 +56,14 @@ public static class VideoProject
         {
             // Each segment is escaped on its own so slashes stay separators, e.g. "clips\my
             // film.mp4" becomes "clips/my%20film.mp4".
-            string source = "https://" + w.Id + ".archivedesk.local/" + string.Join("/", w.Entry.Replace('\\', '/').Split('/').SelectSegment());
+            string source = "https://" + w.Id + ".archivedesk.local/" + string.Join("/", w.Entry.Replace('\\', '/').Split('/').EscapeSegments());
             // Serializing yields a quoted, escaped string literal, so the placeholder is replaced
             // along with its quotes.
             return reader.ReadToEnd().Replace("__VIDEO_SOURCE__", JsonSerializer.Serialize(source));
         }
     }
 
-    private static string[] SelectSegment(this string[] segments) => Array.ConvertAll(segments, Uri.EscapeDataString);
+    private static string[] EscapeSegments(this string[] segments) => Array.ConvertAll(segments, Uri.EscapeDataString);
 
     public static readonly WallpaperProperty[] Properties = JsonSerializer.Deserialize<WallpaperProperty[]>("""
 [
