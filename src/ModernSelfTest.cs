@@ -95,7 +95,7 @@ internal static class ModernSelfTest
             var reloadedOptions = WallpaperOptions.Load(home);
             // Reads from a fresh Load, so the value comes from the saved file rather than the
             // options object in memory.
-            var brightness = (JsonElement)reloadedOptions.Values["brightness"]!;
+            var brightness = reloadedOptions.Values["brightness"];
             if (brightness.GetInt32() != 75) throw new Exception("Property persistence failed");
             results["properties"] = "8 fields, live updates and per-wallpaper persistence ok";
 
@@ -125,15 +125,15 @@ internal static class ModernSelfTest
 
             if (await core.ExecuteScriptAsync("document.querySelectorAll('.binder').length") != "8") throw new Exception("Binders missing");
             await core.ExecuteScriptAsync("document.querySelector('.binder').click();let input=document.querySelector('#docText');input.value='Avalonia native test';input.dispatchEvent(new Event('input',{bubbles:true}));");
-            var firstSave = new TaskCompletionSource();
-            void mark(object? _, CoreWebView2NavigationCompletedEventArgs e) { if (e.IsSuccess) firstSave.TrySetResult(); }
+            var reloaded = new TaskCompletionSource();
+            void mark(object? _, CoreWebView2NavigationCompletedEventArgs e) { if (e.IsSuccess) reloaded.TrySetResult(); }
             // Attach the handler before Reload so that the completion is not missed. TrySetResult
             // tolerates the event firing again.
             core.NavigationCompleted += mark;
             // Reloading the page proves the typed text survives in localStorage, not just in the
             // DOM.
             core.Reload();
-            await firstSave.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
             var stored = await core.ExecuteScriptAsync("JSON.parse(localStorage.getItem('archive-room-v6')).docs[0]");
             if (JsonSerializer.Deserialize<string>(stored) != "Avalonia native test") throw new Exception("Persistence failed");
             results["persistence"] = "ok";

@@ -52,8 +52,7 @@ public partial class ModernWindow : Window
     {
         try
         {
-            var provider = StorageProvider;
-            var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             { Title = "Importuj projekt ZIP lub film MP4", AllowMultiple = false, FileTypeFilter = [VideoType, ZipType] });
             if (files.Count == 0) return;
             var imported = await Task.Run(() => Library.Import(files[0].TryGetLocalPath() ?? throw new IOException("Wybierz lokalny plik.")));

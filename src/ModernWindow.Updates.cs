@@ -43,22 +43,22 @@ public partial class ModernWindow : Window
         if (updateBusy || availableUpdate is null) return;
         updateBusy = true;
         var install = this.FindControl<Button>("InstallUpdate")!; install.IsEnabled = false;
-        var status = this.FindControl<TextBlock>("UpdateStatus")!;
+        var updateStatus = this.FindControl<TextBlock>("UpdateStatus")!;
         try
         {
             var release = availableUpdate;
             var workDirectory = Path.Combine(Library.Root, "Updates", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(workDirectory);
             var zip = Path.Combine(workDirectory, "release.zip"); var stage = Path.Combine(workDirectory, "stage");
-            status.Text = "Pobieranie aktualizacji…";
+            updateStatus.Text = "Pobieranie aktualizacji…";
             using var response = await http.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
             using (var remote = await response.Content.ReadAsStreamAsync()) using (var local = File.Create(zip))
             {
                 var buffer = new byte[65_536]; long total = 0;
-                while (true) { int read = await remote.ReadAsync(buffer); if (read == 0) break; total += read; if (total > 367_001_600) throw new InvalidDataException("Wydanie jest za duże."); await local.WriteAsync(buffer.AsMemory(0, read)); status.Text = "Pobieranie: " + total / 1024 / 1024 + " MB"; }
+                while (true) { int read = await remote.ReadAsync(buffer); if (read == 0) break; total += read; if (total > 367_001_600) throw new InvalidDataException("Wydanie jest za duże."); await local.WriteAsync(buffer.AsMemory(0, read)); updateStatus.Text = "Pobieranie: " + total / 1024 / 1024 + " MB"; }
             }
-            status.Text = "Weryfikowanie i przygotowanie instalacji…";
+            updateStatus.Text = "Weryfikowanie i przygotowanie instalacji…";
             await Task.Run(() => { if (!Library.Hash(zip).Equals(release.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Suma SHA256 aktualizacji jest niezgodna. Instalacja przerwana."); ExtractUpdate(zip, stage); });
             var script = Path.Combine(workDirectory, "install.ps1"); File.WriteAllText(script, InstallScript);
             var info = new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
@@ -69,7 +69,7 @@ public partial class ModernWindow : Window
             if (Process.Start(info) is null) throw new IOException("Nie można uruchomić instalatora.");
             Quit();
         }
-        catch (Exception ex) { status.Text = "Aktualizacja: " + ex.Message; install.IsEnabled = true; }
+        catch (Exception ex) { updateStatus.Text = "Aktualizacja: " + ex.Message; install.IsEnabled = true; }
         finally { updateBusy = false; }
     }
 }
